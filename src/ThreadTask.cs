@@ -134,8 +134,8 @@ namespace WindowsFormsApp2 {
         private string flagDir = "";
 
         /// <summary>
-        /// The port is opened here with the default settings, so ComPort, Baud and DataBits set
-        /// later only take effect when the read loop reopens a closed port.
+        /// The port is opened here with the default settings; Open() reopens it with the ComPort,
+        /// Baud and DataBits set by then.
         /// </summary>
         public ThreadTask() {
 			serialopen();
@@ -163,6 +163,7 @@ namespace WindowsFormsApp2 {
                     homeImage = new Bitmap(mem);
                 }
             }
+            serialopen();
             // Set before Start so the loop does not exit at once.
             _continue = true;
             thread = new Thread(_readThread);
@@ -326,9 +327,9 @@ namespace WindowsFormsApp2 {
                             case 0x05:
                             case 0x06:
                             // Signals 0x04 to 0x07 all mean bottle empty. It is reported once and
-                            // then suppressed while pstatusByte holds 0x04 to 0x06.
+                            // then suppressed while pstatusByte holds 0x04 to 0x07.
                             case 0x07: {
-                                    if ((pstatusByte == 0x04 || pstatusByte == 0x05) || pstatusByte == 0x06) {
+                                    if ((pstatusByte == 0x04 || pstatusByte == 0x05) || pstatusByte == 0x06 || pstatusByte == 0x07) {
                                         //이미 보틀 언로드한 상태임으로 
                                         Console.WriteLine(" BottleEmpty");
                                     } else {
