@@ -138,7 +138,7 @@ namespace Tests {
         [Fact]
         public void AMissingPortIsLoggedAndRetriedUntilTheSensorAppears() {
             using (Bench bench = new Bench()) {
-                ThreadTask task = bench.Start(null);
+                bench.Start(null);
                 bench.Quiet(0.5);
                 Assert.True(Regex.Matches(bench.Output.ToString(), "No such file or directory").Count > 2);
                 bench.Sensor("COM3", 0);
