@@ -237,12 +237,12 @@ namespace WindowsFormsApp2 {
             thread.Abort();
         }
         /// <summary>
-        /// Close only clears the flag; the 200 ms sleep gives the loop time to leave its current
-        /// poll and close the port before the image is disposed.
+        /// Close clears the flag and waits for the loop to leave its current poll and close the
+        /// port before the image is disposed.
         /// </summary>
         public void Close() {
             _continue = false;
-            Thread.Sleep(200);
+            thread.Join();
             if(homeImage != null) {
                 homeImage.Dispose();
             }
@@ -298,6 +298,7 @@ namespace WindowsFormsApp2 {
 					serialopen();
                 }
                 if(_serialport.IsOpen) {
+                    try {
                     data[0] = 0x52;
                     _serialport.Write(data, 0, 1);
                     int n = 0;
@@ -401,7 +402,8 @@ namespace WindowsFormsApp2 {
                                         break;
                                         default:
                                         // Any other previous state, such as bottle empty, reports
-                                        // the current status and returns to idle.
+                                        // idle and returns to it.
+                                        status = 0x00;
                                         SenorDataArgs e2 = new SenorDataArgs(status);
                                         OnStatusChanged(e2);
                                         pstatusByte = 0;
@@ -438,8 +440,10 @@ namespace WindowsFormsApp2 {
                                         }
                                         break;
                                         case 0x01:
-                                        // Repeated 0x01 after 0x01 does nothing once status
-                                        // already equals the signal.
+                                        // Presence again clears the wait timer of an absence;
+                                        // otherwise repeated 0x01 after 0x01 does nothing once
+                                        // status already equals the signal.
+                                        waitting = 0;
                                         if (status != signal) {
                                             if (UseFlagFile.Equals("Y")) {
                                                 if (!File.Exists(Path.Combine(flagDir, "flag.log"))) {
@@ -593,6 +597,13 @@ namespace WindowsFormsApp2 {
                     
                     // Yields between polls; the pacing comes from the reply wait.
                     Thread.Sleep(0);
+                    }
+                    // A lost device or a write timeout is logged and the port closed, so the next
+                    // pass reopens it.
+                    catch (Exception e) when (e is IOException || e is TimeoutException) {
+                        Console.WriteLine(e.Message);
+                        serialclose();
+                    }
                 }
                 else {
                     Thread.Sleep(10);

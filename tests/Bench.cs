@@ -28,7 +28,7 @@ namespace Tests {
             Environment.CurrentDirectory = Dir;
             Console.SetOut(TextWriter.Synchronized(Output));
         }
-        public void Sensor(string port, int signal) {
+        public Process Sensor(string port, int signal) {
             Signal(port, signal);
             DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent;
@@ -36,8 +36,10 @@ namespace Tests {
             ProcessStartInfo info = new ProcessStartInfo("bash", "\"" + script + "\" " + port);
             info.WorkingDirectory = Dir;
             info.UseShellExecute = false;
-            sensors.Add(Process.Start(info));
+            Process sensor = Process.Start(info);
+            sensors.Add(sensor);
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(Dir, port)); i++) Thread.Sleep(50);
+            return sensor;
         }
         public void Signal(string port, int signal) {
             File.WriteAllText(Path.Combine(Dir, port + ".signal"), signal + "\n");
@@ -82,7 +84,7 @@ namespace Tests {
         public void Dispose() {
             foreach (ThreadTask task in tasks) task.Close();
             foreach (Process sensor in sensors) {
-                sensor.Kill();
+                if (!sensor.HasExited) sensor.Kill();
                 sensor.WaitForExit();
             }
             Directory.Delete(Dir, true);

@@ -59,14 +59,19 @@ namespace Tests {
         public void LeavingAfterAnApproachRaisesIdleAfterTheWaitTime() {
             using (Bench bench = new Bench()) {
                 bench.Sensor("COM3", 0);
-                bench.Start(null);
+                bench.Start(t => t.WaitTime = 1);
                 Assert.Equal(0, bench.Next());
                 bench.Signal("COM3", 1);
                 Assert.Equal(1, bench.Next());
+                // A short absence, then presence again: the next absence waits the full time.
+                bench.Signal("COM3", 0);
+                Thread.Sleep(400);
+                bench.Signal("COM3", 1);
+                bench.Quiet(1.2);
                 Stopwatch watch = Stopwatch.StartNew();
                 bench.Signal("COM3", 0);
                 Assert.Equal(0, bench.Next());
-                Assert.True(watch.ElapsedMilliseconds >= 400);
+                Assert.True(watch.ElapsedMilliseconds >= 900);
             }
         }
 
@@ -95,6 +100,8 @@ namespace Tests {
                 bench.Sensor("COM3", 0);
                 bench.Start(null);
                 Assert.Equal(0, bench.Next());
+                bench.Signal("COM3", 1);
+                Assert.Equal(1, bench.Next());
                 foreach (int empty in new[] { 4, 7 }) {
                     bench.Signal("COM3", empty);
                     Assert.Equal(4, bench.Next());
@@ -121,8 +128,20 @@ namespace Tests {
         public void CloseEndsTheLoopAndFreesThePortAndAbortEndsTheThread() {
             using (Bench bench = new Bench()) {
                 bench.Sensor("COM3", 0);
-                ThreadTask task = bench.Start(null);
+                // Closed while it compares a large region with the home image, a pass of well
+                // over 200 ms.
+                string image = Path.Combine(bench.Dir, "home.png");
+                using (Bitmap bitmap = new Bitmap(1200, 1000)) bitmap.Save(image, ImageFormat.Png);
+                ThreadTask task = bench.Start(t => {
+                    t.UseFlagFile = "N";
+                    t.HomePage = image;
+                    t.ImgWidth = 1200;
+                    t.ImgHeight = 1000;
+                    t.SignalKeepTime = 100;
+                });
                 Assert.Equal(0, bench.Next());
+                bench.Signal("COM3", 1);
+                Thread.Sleep(500);
                 task.Close();
                 Assert.False(task.IsLive);
                 bench.Signal("COM3", 4);
@@ -141,8 +160,14 @@ namespace Tests {
                 bench.Start(null);
                 bench.Quiet(0.5);
                 Assert.True(Regex.Matches(bench.Output.ToString(), "No such file or directory").Count > 2);
-                bench.Sensor("COM3", 0);
+                Process sensor = bench.Sensor("COM3", 0);
                 Assert.Equal(0, bench.Next());
+                // Unplugged while polling, then plugged in again.
+                sensor.Kill();
+                sensor.WaitForExit();
+                bench.Quiet(0.5);
+                bench.Sensor("COM3", 4);
+                Assert.Equal(4, bench.Next());
             }
         }
 
