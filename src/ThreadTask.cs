@@ -101,7 +101,7 @@ namespace WindowsFormsApp2 {
                 signalKeepTime = value;
                 // Approach is reported only after signal 0x01 has persisted this many ticks since
                 // "approached" was stamped.
-                keepticks = signalKeepTime * 10000000;
+                keepticks = signalKeepTime * TimeSpan.TicksPerSecond;
             }
         }
         public decimal HandcleanTimeout {
@@ -110,7 +110,7 @@ namespace WindowsFormsApp2 {
                 handcleanTimeout = value;
                 // Ticks after the first 0x02/0x03 reading before the session is forced back to
                 // idle.
-                delayticks = handcleanTimeout * 10000000;
+                delayticks = handcleanTimeout * TimeSpan.TicksPerSecond;
             }
         }
         public decimal WaitTime {
@@ -118,7 +118,7 @@ namespace WindowsFormsApp2 {
             set {
                 waitTime = value;
                 // Ticks that pstatusByte 0x01 may see signal 0x00 before the approach is dropped.
-                waitticks = waitTime * 10000000;
+                waitticks = waitTime * TimeSpan.TicksPerSecond;
             }
         }
         private int posX = 0;
@@ -362,7 +362,7 @@ namespace WindowsFormsApp2 {
                                         // handclean timeout has run since the first cleaning
                                         // reading.
                                         if ((DateTime.Now.Ticks - handclean) >= delayticks) {
-                                                Console.WriteLine(handcleanTimeout.ToString() + " handclean = " + ((DateTime.Now.Ticks - handclean) / 10000000).ToString());
+                                                Console.WriteLine(handcleanTimeout.ToString() + " handclean = " + ((DateTime.Now.Ticks - handclean) / TimeSpan.TicksPerSecond).ToString());
                                                 waitting = 0;
                                                 approached = 0;
                                                 handclean = 0;
@@ -386,7 +386,7 @@ namespace WindowsFormsApp2 {
                                                 Console.WriteLine("waitting set  " + waitting.ToString());
                                             }
                                             else if ((DateTime.Now.Ticks - waitting) >= waitticks) {
-                                                Console.WriteLine( (waitticks/10000).ToString()+" wait reset "+((DateTime.Now.Ticks - waitting) / 10000).ToString());
+                                                Console.WriteLine( (waitticks/TimeSpan.TicksPerMillisecond).ToString()+" wait reset "+((DateTime.Now.Ticks - waitting) / TimeSpan.TicksPerMillisecond).ToString());
                                                 waitting = 0;
                                                 approached = 0;
                                                 handclean = 0;
@@ -572,7 +572,7 @@ namespace WindowsFormsApp2 {
                                         Console.WriteLine("handcleanTriggered");
                                     }
                                 } else if ((DateTime.Now.Ticks - handclean) >= delayticks) {
-                                    Console.WriteLine(handcleanTimeout.ToString() + " handclean = " + ((DateTime.Now.Ticks - handclean) / 10000000).ToString());
+                                    Console.WriteLine(handcleanTimeout.ToString() + " handclean = " + ((DateTime.Now.Ticks - handclean) / TimeSpan.TicksPerSecond).ToString());
                                     waitting = 0;
                                     approached = 0;
                                     handclean = 0;
