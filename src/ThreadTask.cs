@@ -291,8 +291,6 @@ namespace WindowsFormsApp2 {
         private void _readThread() {
             byte[] data = new Byte[4];
             byte signal = 0;
-            byte s2 = 0;
-            byte s3 = 0;
             while (_continue) {
                 if(!_serialport.IsOpen) {
 					serialopen();
@@ -303,9 +301,6 @@ namespace WindowsFormsApp2 {
                     _serialport.Write(data, 0, 1);
                     int n = 0;
                     int timeout = 0;
-                    // s2 and s3 are cleared each pass but never read.
-                    s2 = 0;
-                    s3 = 0;
                     // Sleep(1) per try, so the timeout of 200 tries is roughly 200 ms or more,
                     // depending on timer resolution.
                     do {
@@ -320,7 +315,7 @@ namespace WindowsFormsApp2 {
                     if (n > 0) {
                         // Reads up to 4 bytes; any extra bytes stay buffered and are read on the
                         // next poll.
-                        int len = _serialport.Read(data, 0, 4);
+                        _serialport.Read(data, 0, 4);
                         signal = data[0];
                         Console.WriteLine("read: " + signal.ToString() + "," + pstatusByte.ToString());
                         switch (signal) {
